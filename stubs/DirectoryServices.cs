@@ -113,7 +113,7 @@ namespace System.DirectoryServices
         internal PropertyValueCollection(JObject attributes, string name)
         {
             _attributes = attributes;
-            _name = attributes.Properties().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Name ?? name;
+            _name = StubData.NameIn(attributes, name);
         }
 
         public object Value

@@ -72,7 +72,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
         internal ResultProperty(JObject obj, string name)
         {
             _obj = obj;
-            _name = _obj.Properties().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Name ?? name;
+            _name = StubData.NameIn(obj, name);
         }
 
         public string StringValue
