@@ -31,11 +31,6 @@ namespace System.DirectoryServices
             var dn = path.Substring("LDAP://".Length);
             dn = dn.Substring(dn.IndexOf('/') + 1);
             var entry = dn.Contains("=") ? Find(directory, dn) : directory.Properties().First();
-            if (entry == null)
-            {
-                throw new DirectoryServicesCOMException("There is no such object on the server: " + dn);
-            }
-
             Dn = entry.Name;
             _attributes = (JObject)entry.Value.DeepClone();
             _attributes["distinguishedName"] = Dn;
@@ -55,7 +50,7 @@ namespace System.DirectoryServices
         public void CommitChanges()
         {
             var directory = Load(DataFile);
-            var entry = Find(directory, Dn) ?? throw new DirectoryServicesCOMException("There is no such object on the server: " + Dn);
+            var entry = Find(directory, Dn);
             var stored = (JObject)_attributes.DeepClone();
             stored.Remove("distinguishedName");
             entry.Value = stored;
@@ -65,7 +60,7 @@ namespace System.DirectoryServices
         public void MoveTo(DirectoryEntry newParent, string newName)
         {
             var directory = Load(DataFile);
-            var entry = Find(directory, Dn) ?? throw new DirectoryServicesCOMException("There is no such object on the server: " + Dn);
+            var entry = Find(directory, Dn);
             Dn = newName + "," + newParent.Dn;
             entry.Remove();
             directory.Add(new JProperty(Dn, entry.Value));
@@ -89,7 +84,8 @@ namespace System.DirectoryServices
 
         private static JProperty Find(JObject directory, string dn)
         {
-            return directory.Properties().FirstOrDefault(p => p.Name.Equals(dn, StringComparison.OrdinalIgnoreCase));
+            return directory.Properties().FirstOrDefault(p => p.Name.Equals(dn, StringComparison.OrdinalIgnoreCase))
+                ?? throw new DirectoryServicesCOMException("There is no such object on the server: " + dn);
         }
     }
 

@@ -162,9 +162,10 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
             File.WriteAllText(_file, root.ToString());
         }
 
-        internal static IEnumerable<JObject> Instances(JObject root, string className)
+        // The objects in obj's array property of that name: a class's instances in site.json, or embedded ones.
+        internal static IEnumerable<JObject> Instances(JObject obj, string name)
         {
-            return (root.GetValue(className, StringComparison.OrdinalIgnoreCase) as JArray)?.Children<JObject>() ?? Enumerable.Empty<JObject>();
+            return (obj.GetValue(name, StringComparison.OrdinalIgnoreCase) as JArray)?.Children<JObject>() ?? Enumerable.Empty<JObject>();
         }
     }
 
@@ -212,8 +213,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
 
         public IEnumerable<WqlResultObject> GetArrayItems(string name)
         {
-            return ((Obj.GetValue(name, StringComparison.OrdinalIgnoreCase) as JArray)?.Children<JObject>() ?? Enumerable.Empty<JObject>())
-                .Select(o => new WqlResultObject(Connection, null, o));
+            return WqlConnectionManager.Instances(Obj, name).Select(o => new WqlResultObject(Connection, null, o));
         }
 
         public IResultObject ExecuteMethod(string methodName, Dictionary<string, object> inParams)
