@@ -48,6 +48,7 @@ namespace RennoVan
             {
                 Globals.Log.Error("Failed to connect to SMS Provider.");
                 Stop();
+                return;
             }
 
             //Get Sql Connection
@@ -61,12 +62,14 @@ namespace RennoVan
                 {
                     Globals.Log.Error("Failed to get last RecordID.");
                     Stop();
+                    return;
                 }
             }
             else
             {
                 Globals.Log.Error("Failed to get sqlConnectionString.");
                 Stop();
+                return;
             }
 
             //Setup PollingTimer
@@ -97,7 +100,9 @@ namespace RennoVan
 
             var removeProcs = new List<int>();
             Process proc = null;
-            foreach (var procId in RunningProcs)
+            List<int> procIds;
+            lock (RunningProcs) procIds = RunningProcs.ToList();
+            foreach (var procId in procIds)
             {
                 try
                 {
@@ -120,11 +125,12 @@ namespace RennoVan
                 {
                     Globals.Log.Error(ex.Message);
                 }
+                proc.Dispose();
             }
 
             removeProcs.ForEach(p =>
             {
-                if (RunningProcs.Contains(p)) RunningProcs.Remove(p);
+                lock (RunningProcs) if (RunningProcs.Contains(p)) RunningProcs.Remove(p);
             });
 
             RuntimeTimer.Start();
@@ -153,11 +159,11 @@ namespace RennoVan
 
             // Clear PXE flag when timer thinks so.
             var tmpList = new List<PxeClearResource>();
-            PxeList.Where(x => x.When <= System.DateTime.Now).ToList().ForEach(x => tmpList.Add(x));
+            lock (PxeList) PxeList.Where(x => x.When <= System.DateTime.Now).ToList().ForEach(x => tmpList.Add(x));
             tmpList.ForEach(x =>
             {
                 CmUtils.ClearPXEFlag(x.ResourceId);
-                PxeList.Remove(x);
+                lock (PxeList) PxeList.Remove(x);
             });
         }
 
@@ -267,7 +273,7 @@ namespace RennoVan
                     break;
                 case "RemoveFromOSDCollection":
                     //schedule a pxe-clear to happen in 5 min.
-                    PxeList.Add(new PxeClearResource
+                    lock (PxeList) PxeList.Add(new PxeClearResource
                     {
                         ResourceId = cmd.ResourceId,
                         When = System.DateTime.Now.AddMinutes(5)
@@ -303,7 +309,8 @@ namespace RennoVan
             try
             {
                 var procStart = Process.Start(tmpRun);
-                RunningProcs.Add(procStart.Id);
+                lock (RunningProcs) RunningProcs.Add(procStart.Id);
+                procStart.Dispose();
             }
             catch (Exception ex)
             {
@@ -334,7 +341,9 @@ namespace RennoVan
                 var retval = @"c:\TSScripts";
                 try
                 {
-                    object folderObj = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obnotro\RennoVan").GetValue("ScriptFolder");
+                    RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obnotro\RennoVan");
+                    object folderObj = key.GetValue("ScriptFolder");
+                    key.Dispose();
                     if (folderObj != null)
                     {
                         retval = folderObj.ToString();

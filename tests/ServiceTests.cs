@@ -27,6 +27,26 @@ namespace RennoVan.Tests
         }
 
         [Fact]
+        public void Start_WhenTheSiteDatabaseCantBeRead_StartsNoPolling()
+        {
+            var db = Path.Combine(_f.Data, "CM_ABC.db");
+            File.Move(db, db + ".moved");
+            var failed = new TestService();
+            try
+            {
+                failed.Start();
+
+                var pollingTimer = (System.Timers.Timer)typeof(global::RennoVan.RennoVan).GetProperty("PollingTimer", Flags).GetValue(failed);
+                Assert.False(pollingTimer.Enabled);
+            }
+            finally
+            {
+                File.Move(db + ".moved", db);
+                CmUtils.Connect();
+            }
+        }
+
+        [Fact]
         public void Stop_DisconnectsFromTheSmsProvider()
         {
             _f.Service.Halt();

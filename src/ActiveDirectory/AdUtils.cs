@@ -485,6 +485,8 @@ namespace RennoVan.ActiveDirectory
                     {
                         strObjectDistinguishedName = d.Guid.ToString();
                     }
+
+                    d.Dispose();
                 }
             }
             Globals.Log.Information("Found DN for: " + objectName + ": " + strObjectDistinguishedName.Remove(0, "LDAP://".Length));

@@ -116,6 +116,11 @@ namespace RennoVan.ConfigMgr
             try
             {
                 WqlResultObject collection = GetCollectionWQLFromID(CollectionID);
+                if (collection == null)
+                {
+                    Globals.Log.Error("CreateDirectRule: CollectionID: " + CollectionID + " not found.");
+                    return;
+                }
                 collection.Get();
 
 
@@ -226,6 +231,10 @@ namespace RennoVan.ConfigMgr
                 if (collOutParams != null)
                 {
                     int result = collOutParams["StatusCode"].IntegerValue;
+                    if (result != 0)
+                    {
+                        Globals.Log.Error("ClearPXEFlag: ClearLastNBSAdvForMachines returned StatusCode: " + result + " for ResourceId: " + ResourceId);
+                    }
                 }
             }
             catch (SmsQueryException qe)
@@ -412,6 +421,11 @@ namespace RennoVan.ConfigMgr
             try
             {
                 WqlResultObject collection = GetCollectionWQLFromID(CollectionID);
+                if (collection == null)
+                {
+                    Globals.Log.Error("RemoveDirectRule: CollectionID: " + CollectionID + " not found.");
+                    return;
+                }
                 collection.Get();
 
 
