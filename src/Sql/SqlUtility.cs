@@ -86,9 +86,9 @@ namespace RennoVan.Sql
                     return retList;
                 }
 
-                var slqString = "SELECT MachineName, ResourceID, InsString5, RecordID FROM v_StatMsgWithInsStrings WHERE RecordID > @FILTERID AND InsString9 = 'RunServerCommand' ORDER BY RecordID ASC";
+                var sqlString = "SELECT MachineName, ResourceID, InsString5, RecordID FROM v_StatMsgWithInsStrings WHERE RecordID > @FILTERID AND InsString9 = 'RunServerCommand' ORDER BY RecordID ASC";
 
-                using (var cmd = new SqlCommand(slqString, con))
+                using (var cmd = new SqlCommand(sqlString, con))
                 {
                     cmd.Parameters.AddWithValue("FILTERID", _filterId);
                     try
