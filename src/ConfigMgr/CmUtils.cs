@@ -36,7 +36,7 @@ namespace RennoVan.ConfigMgr
 
         public static string GetSqlConnection()
         {
-            string sqlIP = string.Empty;
+            string sqlServerName = string.Empty;
             string SQLDatabaseName = string.Empty;
             string SQLPort = string.Empty;
             try
@@ -47,7 +47,7 @@ namespace RennoVan.ConfigMgr
                 {
                     if (site != null)
                     {
-                        sqlIP = site["SQLServerName"].StringValue;
+                        sqlServerName = site["SQLServerName"].StringValue;
                         SQLDatabaseName = site["SQLDatabaseName"].StringValue;
 
                         SQLPort = site.EmbeddedProperties["SQLServicePort"]["Value"].StringValue;
@@ -56,7 +56,7 @@ namespace RennoVan.ConfigMgr
                    
                 }
 
-                if (string.IsNullOrEmpty(sqlIP) || string.IsNullOrEmpty(SQLDatabaseName))
+                if (string.IsNullOrEmpty(sqlServerName) || string.IsNullOrEmpty(SQLDatabaseName))
                 {
                     Globals.Log.Error("Failed to get DB connection information from WMI.");
                     return null;
@@ -65,9 +65,9 @@ namespace RennoVan.ConfigMgr
                 {
                     string ServerInstance = SQLDatabaseName.Contains("\\") ? SQLDatabaseName.Split('\\')[0] : string.Empty;
                     SQLDatabaseName = SQLDatabaseName.Contains("\\") ? SQLDatabaseName.Split('\\')[1] : SQLDatabaseName;
-                    sqlIP = string.IsNullOrEmpty(ServerInstance) ? sqlIP : sqlIP + "\\" + ServerInstance;
+                    sqlServerName = string.IsNullOrEmpty(ServerInstance) ? sqlServerName : sqlServerName + "\\" + ServerInstance;
 
-                    return "Server='tcp:" + sqlIP + "," + SQLPort + "';Database='" + SQLDatabaseName + "';Trusted_Connection=True;MultipleActiveResultSets=True";
+                    return "Server='tcp:" + sqlServerName + "," + SQLPort + "';Database='" + SQLDatabaseName + "';Trusted_Connection=True;MultipleActiveResultSets=True";
                 }
                
             }
@@ -98,9 +98,9 @@ namespace RennoVan.ConfigMgr
 
             char[] delim = { ':' };
             string[] CollIDs = CollID.Split(delim, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string _collIDs in CollIDs)
+            foreach (string CollectionID in CollIDs)
             {
-                CreateDirectRule(ResourceId, _collIDs);
+                CreateDirectRule(ResourceId, CollectionID);
             }
                
         }
