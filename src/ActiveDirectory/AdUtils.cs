@@ -23,9 +23,8 @@ namespace RennoVan.ActiveDirectory
         public static void AddToADGroup(string CompName, string GroupName)
         {
             Globals.Log.Information("AddToADGroup called for Computer: " + CompName + " Groups: " + GroupName);
-            string compDn;
             //retrieve the computer DN
-            compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
+            string compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
 
             if (string.IsNullOrEmpty(compDn))
             {
@@ -142,9 +141,8 @@ namespace RennoVan.ActiveDirectory
 
         private static void ClearLapsAttribute(string CompName)
         {
-            string compDn;
             //retrieve the computer DN
-            compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
+            string compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
 
             if (string.IsNullOrEmpty(compDn))
             {
@@ -183,8 +181,7 @@ namespace RennoVan.ActiveDirectory
             try
             {
                 //retrieve the computer DN
-                string compDn;
-                compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
+                string compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
 
                 if (string.IsNullOrEmpty(compDn))
                 {
@@ -236,9 +233,8 @@ namespace RennoVan.ActiveDirectory
         public static void RemoveFromADGroup(string CompName, string GroupName)
         {
             Globals.Log.Information("RemoveFromADGroup called for Computer: " + CompName + " Groups: " + GroupName);
-            string compDn;
             //retrieve the computer DN
-            compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
+            string compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
 
             if (string.IsNullOrEmpty(compDn))
             {
@@ -296,16 +292,15 @@ namespace RennoVan.ActiveDirectory
             try
             {
                 //retrieve computer DN
-                string comp;
-                comp = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
+                string compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
 
-                if (string.IsNullOrEmpty(comp))
+                if (string.IsNullOrEmpty(compDn))
                 {
                     return;
                 }
 
                 //move to new OU
-                Move(comp, OU);
+                Move(compDn, OU);
             }
 
             catch (DirectoryServicesCOMException ex)
@@ -361,8 +356,7 @@ namespace RennoVan.ActiveDirectory
         private static void UpdateComputerDescription(string CompName, string Description)
         {
             Globals.Log.Information("Attemping update AD description for: " + CompName);
-            string compDn;
-            compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
+            string compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
 
             if (string.IsNullOrEmpty(compDn))
             {
@@ -402,8 +396,7 @@ namespace RennoVan.ActiveDirectory
         private static void RemoveComputerDescription(string CompName)
         {
             Globals.Log.Information("Attemping to Clear AD description for: " + CompName);
-            string compDn;
-            compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
+            string compDn = GetObjectDistinguishedName(ObjectClass.computer, ReturnType.distinguishedName, CompName, _ldapdomain);
 
             if (string.IsNullOrEmpty(compDn))
             {
