@@ -179,9 +179,7 @@ namespace RennoVan.ConfigMgr
 
             try
             {
-                WqlQueryResultsObject results = _con.QueryProcessor.ExecuteQuery(wqlQuery) as WqlQueryResultsObject;
-
-                foreach (WqlResultObject result in results)
+                foreach (WqlResultObject result in _con.QueryProcessor.ExecuteQuery(wqlQuery))
                 {
                     //There can only be 1 with this query
                     return result;
@@ -311,7 +309,7 @@ namespace RennoVan.ConfigMgr
 
             try
             {
-                foreach (WqlResultObject r in _con.QueryProcessor.ExecuteQuery(query) as WqlQueryResultsObject)
+                foreach (WqlResultObject r in _con.QueryProcessor.ExecuteQuery(query))
                 {
                     string ResID = r["ResourceID"].StringValue;
 
@@ -361,8 +359,7 @@ namespace RennoVan.ConfigMgr
             string query = string.Format("SELECT * FROM SMS_UserMachineRelationship WHERE ResourceID = '{0}'", EscapeWql(ResourceId));
             try
             {
-                foreach (WqlResultObject r in _con.QueryProcessor.ExecuteQuery(query) as
-                    WqlQueryResultsObject)
+                foreach (WqlResultObject r in _con.QueryProcessor.ExecuteQuery(query))
                 {
                     r.Delete();
                 }
